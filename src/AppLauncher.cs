@@ -49,10 +49,19 @@ namespace CYBEVIK.GameAppLauncher
             }
             // The bytes were already written to the cache by loadFromSdOrSa, so the cached file
             // keeps the undecoded form. DecodeBinary overwrites m_libData.Data in place, so it
-            // holds decoded bytes from here on.
-            m_codeLib = Assembly.Load(FileUtil.DecodeBinary(m_libData.Data));
+            // holds decoded bytes from here on. A library that fails to load clears the cache, so
+            // the next start reads the bundled files again.
+            try
+            {
+                m_codeLib = Assembly.Load(FileUtil.DecodeBinary(m_libData.Data));
+            }
+            catch (System.Exception)
+            {
+                m_codeLib = null;
+            }
             if (m_codeLib == null)
             {
+                FileUtil.ClearABC();
                 FileUtil.LogMessage("启动代码库加载失败");
                 yield break;
             }
@@ -90,10 +99,16 @@ namespace CYBEVIK.GameAppLauncher
                         m_libData = null;
                     }
                     object[] loadParam = new object[1] { m_codeLib };
-                    m_entryMethod.Invoke(entryObj, loadParam);
                     // Destroying the launcher object stops Update, so the entry method runs only
-                    // once.
-                    Destroy(this.gameObject);
+                    // once, even when it throws.
+                    try
+                    {
+                        m_entryMethod.Invoke(entryObj, loadParam);
+                    }
+                    finally
+                    {
+                        Destroy(this.gameObject);
+                    }
                 }
             }
         }

@@ -85,6 +85,27 @@ namespace CYBEVIK.GameAppLauncher.Tests
             Assert.False(File.Exists(Cached));
         }
 
+        [Fact]
+        public void ACorruptCacheIsClearedSoTheNextStartReadsTheBundledLibrary()
+        {
+            Engine.Bundle(Engine.SampleLibrary);
+            Launch();
+            File.WriteAllBytes(Cached, File.ReadAllBytes(Cached)[..1000]);
+            Launch();
+            Assert.Equal(0, Entries());
+            Assert.Contains("启动代码库加载失败", m_messages);
+            Launch();
+            Assert.Equal(1, Entries());
+        }
+
+        [Fact]
+        public void AnEntryThatThrowsIsCalledOnceAndTheLauncherIsStillDestroyed()
+        {
+            Engine.Bundle(typeof(ThrowingEntry).Assembly.Location);
+            Assert.Throws<TargetInvocationException>(() => Launch("m_str_entryClass", typeof(ThrowingEntry).FullName));
+            Assert.False(m_gameObject);
+        }
+
         [Theory]
         [InlineData(false, null, null, "启动代码库未能找到")]
         [InlineData(true, "m_str_entryClass", "Pro.Missing", "启动入口类[Pro.Missing]加载失败")]
@@ -99,6 +120,15 @@ namespace CYBEVIK.GameAppLauncher.Tests
             Assert.Contains(logged, m_messages);
             Assert.Equal(0, Entries());
             Assert.True(m_gameObject);
+        }
+    }
+
+    /// An entry class whose entry method fails.
+    public class ThrowingEntry
+    {
+        public void EnterGame(Assembly codeLib)
+        {
+            throw new System.InvalidOperationException(codeLib.FullName);
         }
     }
 }
