@@ -233,6 +233,7 @@ namespace CYBEVIK.GameAppLauncher
             {
                 LogMessage("ERR:" + www.error);
             }
+            www.Dispose();
         }
         private static bool WriteFile(string path, byte[] data)
         {
@@ -310,11 +311,11 @@ namespace CYBEVIK.GameAppLauncher
                 int left = rs;
                 try
                 {
-                    while (left > 0)
+                    // Reading stops early when the stream ends, as one not read from its start does.
+                    while (left > 0 && (r = s.Read(resbuffer, rs - left, left)) > 0)
                     {
                         // The offset advances by what was read. With rs = 3000, a first read of
                         // 1024 leaves left = 1976, and the next read starts at 1024.
-                        r = s.Read(resbuffer, rs - left, left);
                         left -= r;
                     }
                 }

@@ -28,6 +28,10 @@ namespace CYBEVIK.GameAppLauncher.Tests
             Assert.Equal(data, FileUtil.ReadFully(new ShortReadStream(data, false)));
             Assert.Equal(data, FileUtil.ReadFully(new ShortReadStream(data, true)));
             Assert.Null(FileUtil.ReadFully(null));
+
+            MemoryStream partlyRead = new MemoryStream(data);
+            partlyRead.Position = 1000;
+            Assert.Equal(data[1000..], FileUtil.ReadFully(partlyRead)[..2000]);
         }
 
         /// Gives at most 1024 bytes a read, as a file or network stream may; its Length can throw.

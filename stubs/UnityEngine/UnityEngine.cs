@@ -140,7 +140,7 @@ namespace UnityEngine
     }
 
     /// Reads the file that the url names, a plain path or a file: URL, at once.
-    public class WWW
+    public class WWW : System.IDisposable
     {
         public ThreadPriority threadPriority { get; set; }
         public bool isDone { get; private set; }
@@ -165,6 +165,12 @@ namespace UnityEngine
         public int bytesDownloaded
         {
             get { return bytes.Length; }
+        }
+
+        /// Holds no native buffer; lets go of the bytes read.
+        public void Dispose()
+        {
+            bytes = null;
         }
     }
 }
