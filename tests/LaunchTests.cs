@@ -99,7 +99,7 @@ namespace CYBEVIK.GameAppLauncher.Tests
         }
 
         [Fact]
-        public void AnEntryThatThrowsIsCalledOnceAndTheLauncherIsStillDestroyed()
+        public void AnEntryThatThrowsStillDestroysTheLauncher()
         {
             Engine.Bundle(typeof(ThrowingEntry).Assembly.Location);
             Assert.Throws<TargetInvocationException>(() => Launch("m_str_entryClass", typeof(ThrowingEntry).FullName));
