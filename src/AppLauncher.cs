@@ -178,8 +178,7 @@ namespace CYBEVIK.GameAppLauncher
             {
                 // File.Exists needs the plain path, but WWW needs the protocol-prefixed URL on
                 // Windows and Android.
-                IEnumerator readingProcess = ReadWWW(getAbcPath(path, true), record);
-                return readingProcess;
+                return ReadWWW(getAbcPath(path, true), record);
             }
             LogMessage("File not exist:" + real_path);
             return null;
@@ -211,8 +210,7 @@ namespace CYBEVIK.GameAppLauncher
         }
         public static IEnumerator ReadStreamingAssets(string path, FileRecord record)
         {
-            string real_path = getStreamingAssetsPath(path);
-            return ReadWWW(real_path, record);
+            return ReadWWW(getStreamingAssetsPath(path), record);
         }
         public static IEnumerator ReadWWW(string path, FileRecord record)
         {
@@ -367,8 +365,7 @@ namespace CYBEVIK.GameAppLauncher
                     pre = "file:///";
                 }
             }
-            string real = pre + AbcPath + "/" + path;
-            return real;
+            return pre + AbcPath + "/" + path;
         }
         /// <summary>
         /// Abc路径
@@ -392,8 +389,7 @@ namespace CYBEVIK.GameAppLauncher
             {
 
             }
-            string real = pre + Application.streamingAssetsPath + "/" + path;
-            return real;
+            return pre + Application.streamingAssetsPath + "/" + path;
         }
         /// <summary>
         /// Each byte is XORed with one of the four bytes of password, in BitConverter's platform
