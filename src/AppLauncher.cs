@@ -411,12 +411,12 @@ namespace CYBEVIK.GameAppLauncher
             }
             return allBytes;
         }
-        public static void LogMessage(string error)
+        public static void LogMessage(string message)
         {
             // Messages accumulate for the whole run and are never cleared; Message exposes the
             // full log.
-            m_message += (error + "\n");
-            Debug.LogWarning(error);
+            m_message += (message + "\n");
+            Debug.LogWarning(message);
         }
         public static string Message
         {
